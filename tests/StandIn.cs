@@ -7,17 +7,17 @@ using Xunit;
 namespace TufFanControl.Tests
 {
     /// Each test starts on a fresh stand-in laptop (stubs/atkacpi.c, preloaded by the test command)
-    /// in Balanced mode at fixed temperatures, with settings and registry in a temporary home.
+    /// in Balanced mode at fixed temperatures, with its state and the settings in a temporary folder.
     public abstract class StandIn
     {
-        protected static readonly string Home = Path.Combine(Path.GetTempPath(), "tuffan-tests-" + Guid.NewGuid().ToString("N"));
-        protected static readonly string StateFile = Path.Combine(Home, "atkacpi-state");
+        private static readonly string Scratch = Path.Combine(Path.GetTempPath(), "tuffan-tests");
+        protected static readonly string StateFile = Path.Combine(Scratch, "atkacpi-state");
 
         static StandIn()
         {
-            Directory.CreateDirectory(Home);
-            Environment.SetEnvironmentVariable("HOME", Home);
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Home, "config"));
+            if (Directory.Exists(Scratch)) Directory.Delete(Scratch, true);
+            Directory.CreateDirectory(Scratch);
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Scratch, "config"));
             Environment.SetEnvironmentVariable("ATKACPI_STATE", StateFile);
         }
 
