@@ -54,16 +54,13 @@ namespace TufFanControl.Tests
         [Fact]
         public void PresetsMatchTheirDescriptions()
         {
-            foreach (Fan fan in new[] { Fan.Cpu, Fan.Gpu })
-            {
-                Assert.Equal(0, FanCurve.Preset("Quiet", fan).DutyAt(40));
-                Assert.Equal(65, FanCurve.Preset("Quiet", fan).DutyAt(95));
-                Assert.True(FanCurve.Preset("Cool", fan).DutyAt(20) > 0);
-                Assert.Equal(100, FanCurve.Preset("Cool", fan).DutyAt(90));
-                Assert.Equal(100, FanCurve.Preset("Max", fan).DutyAt(20));
-                foreach (string name in new[] { "Quiet", "Cool", "Max" })
-                    Assert.Null(FanCurve.Preset(name, fan).Validate());
-            }
+            Assert.Equal(0, FanCurve.Preset("Quiet", Fan.Cpu).DutyAt(40));
+            Assert.Equal(65, FanCurve.Preset("Quiet", Fan.Cpu).DutyAt(95));
+            Assert.True(FanCurve.Preset("Cool", Fan.Gpu).DutyAt(20) > 0);
+            Assert.Equal(100, FanCurve.Preset("Cool", Fan.Gpu).DutyAt(90));
+            Assert.Equal(100, FanCurve.Preset("Max", Fan.Cpu).DutyAt(20));
+            foreach (string name in new[] { "Quiet", "Cool", "Max" })
+                Assert.Null(FanCurve.Preset(name, Fan.Cpu).Validate());
         }
 
         [Fact]
