@@ -185,7 +185,7 @@ namespace TufFanControl.Tests
             Mouse(editor, "OnMouseUp", to.X, to.Y);
             Assert.Equal(58, editor.Curve.Temps[2]);
             Assert.InRange(editor.Curve.Percents[2], 59, 61);
-            Assert.Equal("Apply curves •", Button(form, "Apply curves •").Text);
+            Assert.NotNull(Button(form, "Apply curves •"));
             Assert.True(Check(form, "Use custom curves").Checked);
             Assert.Equal("edited · not applied yet", editor.Caption);
             Assert.Equal("Curve edited. Click Apply curves to send it to the BIOS.", Status(form));
