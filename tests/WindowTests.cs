@@ -93,8 +93,9 @@ namespace TufFanControl.Tests
         {
             using (var acpi = new AsusAcpi())
             {
-                new FanController(acpi).WriteCurve(Fan.Cpu, FanCurve.Parse(curve));
-                new FanController(acpi).WriteCurve(Fan.Gpu, FanCurve.Parse(curve));
+                var fc = new FanController(acpi);
+                fc.WriteCurve(Fan.Cpu, FanCurve.Parse(curve));
+                fc.WriteCurve(Fan.Gpu, FanCurve.Parse(curve));
             }
         }
 
