@@ -27,7 +27,9 @@ namespace TufFanControl
 
         private static void Load()
         {
-            // Loads at most once per process, so edits made to the file afterwards are not seen.
+            // Loads at most once per process, so edits made to the file afterwards are not seen. A
+            // read that fails is tried again on the next access, and nothing is saved until one
+            // succeeds, so the stored settings are not overwritten.
             if (_loaded) return;
             _loaded = true;
             try
@@ -44,6 +46,7 @@ namespace TufFanControl
             }
             catch
             {
+                _loaded = false;
             }
         }
 
@@ -92,6 +95,7 @@ namespace TufFanControl
 
         private static void Save()
         {
+            if (!_loaded) return;
             try
             {
                 Directory.CreateDirectory(Folder);
