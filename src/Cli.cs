@@ -203,8 +203,13 @@ namespace TufFanControl
             if (mode < 0) return 1;
             // Selecting the mode makes the BIOS reload its own curves, so this must happen before
             // the write or the new curve gets replaced.
-            fc.SetModeRaw(mode);
+            int modeResult = fc.SetModeRaw(mode);
             Settings.Set("mode", mode);
+            if (modeResult != 1)
+            {
+                Console.Error.WriteLine("The BIOS answered " + modeResult + " when asked for " + FanController.ModeName(mode) + " mode (1 means accepted), so the curve was not written.");
+                return 1;
+            }
             Console.WriteLine("Selected " + FanController.ModeName(mode) + " mode, waiting for the BIOS to settle...");
             // Settling delay between the mode switch and the curve write.
             Thread.Sleep(2500);

@@ -571,7 +571,12 @@ namespace TufFanControl
             UpdateActionButtons();
 
             // Re-enter the mode, then write the curves after a short delay.
-            _fc.SetModeRaw(_selectedMode);
+            int result = _fc.SetModeRaw(_selectedMode);
+            if (result != 1)
+            {
+                SetStatus("The BIOS answered " + result + " when asked for " + FanController.ModeName(_selectedMode) + " mode (1 means accepted).", Theme.Red);
+                return;
+            }
             _modeSetAt = DateTime.Now;
             UpdateModeButtons();
             ScheduleCurveWrite("Custom curves applied to " + FanController.ModeName(_selectedMode) + " mode");
@@ -620,6 +625,11 @@ namespace TufFanControl
             _modeSetAt = DateTime.Now;
             Log.Write("re-applied mode " + _selectedMode + " " + why + " -> " + r);
             UpdateModeButtons();
+            if (r != 1)
+            {
+                SetStatus("The BIOS answered " + r + " when asked for " + FanController.ModeName(_selectedMode) + " mode (1 means accepted).", Theme.Red);
+                return;
+            }
             string msg = "Re-applied " + FanController.ModeName(_selectedMode) + " " + why + " at " + DateTime.Now.ToString("HH:mm:ss");
             if (Settings.GetBool("custom_" + _selectedMode, false))
             {
