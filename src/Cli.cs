@@ -157,10 +157,10 @@ namespace TufFanControl
         private static void PrintCurve(FanCurve c)
         {
             Console.Write("  temp C: ");
-            for (int i = 0; i < 8; i++) Console.Write((c.Temps[i].ToString()).PadLeft(5));
+            for (int i = 0; i < FanCurve.Points; i++) Console.Write(c.Temps[i].ToString().PadLeft(5));
             Console.WriteLine();
             Console.Write("  duty %: ");
-            for (int i = 0; i < 8; i++) Console.Write((c.Percents[i].ToString()).PadLeft(5));
+            for (int i = 0; i < FanCurve.Points; i++) Console.Write(c.Percents[i].ToString().PadLeft(5));
             Console.WriteLine();
             Console.WriteLine("  as text: " + c.Serialize());
         }

@@ -71,7 +71,7 @@ namespace TufFanControl
                 return null;
             var curve = new FanCurve();
             bool any = false;
-            for (int i = 0; i < 8; i++)
+            for (int i = 0; i < FanCurve.Points; i++)
             {
                 curve.Temps[i] = output[i];
                 curve.Percents[i] = output[8 + i];
@@ -85,7 +85,7 @@ namespace TufFanControl
         public int WriteCurve(Fan fan, FanCurve curve)
         {
             byte[] data = new byte[16];
-            for (int i = 0; i < 8; i++)
+            for (int i = 0; i < FanCurve.Points; i++)
             {
                 data[i] = (byte)curve.Temps[i];
                 data[8 + i] = (byte)curve.Percents[i];
